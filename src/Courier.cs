@@ -220,7 +220,7 @@ namespace SupplyRunLogic
         // ---- Inventory ----
 
         private static string KeyOf(ItemInstance inst)
-            => ((SaveData)inst.GetCopy(1).GetItemData()).GetJson(false);
+            => ((Il2CppScheduleOne.Persistence.Datas.SaveData)inst.GetCopy(1).GetItemData()).GetJson(false);
 
         // Only non-empty slots holding anything but cash. Cash stays home.
         private static bool Shippable(ItemSlot slot, out ItemInstance inst, out int quantity)
@@ -1341,6 +1341,27 @@ namespace SupplyRunLogic
             foreach (var id in State.Data.Runs.Keys)
                 if (!alive.Contains(id)) dead.Add(id);
             foreach (var id in dead) State.Data.Runs.Remove(id);
+        }
+
+        // Called from Core.Tick while in a game. A rebuilt scene brings another app instance, and
+        // the references into the old one go first.
+        internal static void Tick()
+        {
+            try
+            {
+                var current = Game.App;
+                if (!ReferenceEquals(app, null) && (current == null || ((Il2CppObjectBase)app).Pointer != ((Il2CppObjectBase)current).Pointer)) Forget();
+                app = current;
+                if (app == null) return;
+
+                // Syncing reads every rack, so it runs once a second; pruning every five.
+                if (Time.unscaledTime >= nextSync) { nextSync = Time.unscaledTime + 1f; SyncShops(); }
+                if (Time.unscaledTime >= nextPrune) { nextPrune = Time.unscaledTime + 5f; PruneRuns(); }
+                foreach (var s in shops.Values)
+                    if (s.Panel != null && s.Panel.IsOpen) EnsureVan(s);
+                RelabelDisplays();
+            }
+            catch (Exception e) { Core.Log.Warning("Courier: tick failed: " + e.Message); }
         }
 
         // Drops every reference, for when the app's UI is being torn down.
