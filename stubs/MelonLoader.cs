@@ -78,8 +78,10 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> GetEntry<T>(string identifier)
             => entries.TryGetValue(identifier, out var entry) ? entry as MelonPreferences_Entry<T> : null;
 
+        // An entry that exists already keeps its value.
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
         {
+            if (GetEntry<T>(identifier) is MelonPreferences_Entry<T> existing) return existing;
             var entry = new MelonPreferences_Entry<T>
             {
                 Identifier = identifier, DisplayName = display_name ?? identifier, Description = description,

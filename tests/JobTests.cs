@@ -95,6 +95,7 @@ namespace SupplyRunLogic.Tests
 
             var rack = g.AddBarn();
             Assert.NotNull(g.Card("barn"));
+            Assert.Null(g.Card("shed"));
             Assert.Null(g.Card("Hint"));
 
             Object.Destroy(rack.gameObject);
@@ -201,32 +202,22 @@ namespace SupplyRunLogic.Tests
         [Fact]
         public void CourierStateIsSavedAndLoaded()
         {
-            string folder;
-            using (var g = Session.Bought())
-            {
-                folder = g.Folder;
-                g.Scene.Save.onSaveComplete.Invoke();
-            }
-            string key = Path.GetFileName(Path.GetDirectoryName(folder)) + "_SaveGame_1";
-            Assert.True(File.Exists(Path.Combine(folder, "SupplyRun.json")));
+            using var g = Session.Bought();
+            g.Scene.Save.onSaveComplete.Invoke();
+            string key = Path.GetFileName(Path.GetDirectoryName(g.Folder)) + "_SaveGame_1";
+            Assert.True(File.Exists(Path.Combine(g.Folder, "SupplyRun.json")));
             Assert.True(File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "UserData", "SupplyRun", key + ".json")));
 
-            using (var g = new Session(folder))
-                Assert.Contains("state for '" + key + "' (from save folder): unlocked=True", g.Log);
+            g.Reload("Org");
+            Assert.Contains("state for '" + key + "' (from save folder): unlocked=True", g.Log);
 
-            File.Delete(Path.Combine(folder, "SupplyRun.json"));
-            using (var g = new Session(folder))
-                Assert.Contains("(from UserData): unlocked=True", g.Log);
+            File.Delete(Path.Combine(g.Folder, "SupplyRun.json"));
+            g.Reload("Org");
+            Assert.Contains("(from UserData): unlocked=True", g.Log);
 
-            using (var g = new Session(folder))
-            {
-                g.Mod.OnSceneWasLoaded(0, "Menu");
-                g.Scene.Load.ActiveSaveInfo.OrganisationName = "Another";
-                g.Mod.OnSceneWasLoaded(1, "Main");
-                g.Frames(1);
-                Assert.Contains("a different game now uses save slot '" + key + "'", g.Log);
-                Assert.False(State.Data.Unlocked);
-            }
+            g.Reload("Another");
+            Assert.Contains("a different game now uses save slot '" + key + "'", g.Log);
+            Assert.False(State.Data.Unlocked);
         }
 
         [Fact]

@@ -42,6 +42,16 @@ namespace SupplyRunLogic.Tests
             Frames(1);
         }
 
+        // Back to the menu, then the same save folder loaded again.
+        internal void Reload(string organisation)
+        {
+            Mod.OnSceneWasLoaded(0, "Menu");
+            Scene.Unload();
+            Scene = StandInScene.Open(Folder, organisation, Created);
+            Mod.OnSceneWasLoaded(1, "Main");
+            Frames(1);
+        }
+
         // A session whose courier was bought from the Fixer.
         internal static Session Bought()
         {
