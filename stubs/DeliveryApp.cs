@@ -185,7 +185,7 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
             var delivery = new DeliveryInstance
             {
                 DeliveryID = Guid.NewGuid().ToString("N"), StoreName = MatchingShop.ShopName, DestinationCode = destination.PropertyCode,
-                LoadingDockIndex = loadingDock, Items = new Il2CppReferenceArray<StringIntPair>(items.ToArray())
+                Items = new Il2CppReferenceArray<StringIntPair>(items.ToArray())
             };
             UnityEngine.Object.FindObjectOfType<DeliveryManager>().SendDelivery(delivery);
             foreach (var entry in listingEntries) if (entry != null) entry.SetQuantity(0, false);

@@ -185,7 +185,6 @@ namespace Il2CppScheduleOne.Persistence
 
     public class SaveInfo
     {
-        public string SavePath;
         public string OrganisationName;
         public Il2CppSystem.DateTime DateCreated;
     }
@@ -315,7 +314,6 @@ namespace Il2CppScheduleOne.Delivery
         public string DeliveryID;
         public string StoreName;
         public string DestinationCode;
-        public int LoadingDockIndex;
         public Il2CppReferenceArray<StringIntPair> Items;
 
         // The game's own loading: a default instance of each item into the van of the store.

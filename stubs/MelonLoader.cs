@@ -15,14 +15,10 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     public abstract class MelonBase
@@ -82,11 +78,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
         {
             if (GetEntry<T>(identifier) is MelonPreferences_Entry<T> existing) return existing;
-            var entry = new MelonPreferences_Entry<T>
-            {
-                Identifier = identifier, DisplayName = display_name ?? identifier, Description = description,
-                DefaultValue = default_value, Value = default_value
-            };
+            var entry = new MelonPreferences_Entry<T> { Value = default_value };
             entries[identifier] = entry;
             return entry;
         }
@@ -94,14 +86,10 @@ namespace MelonLoader
 
     public abstract class MelonPreferences_Entry
     {
-        public string Identifier { get; set; }
-        public string DisplayName { get; set; }
-        public string Description { get; set; }
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        public T DefaultValue { get; set; }
         public T Value { get; set; }
     }
 }

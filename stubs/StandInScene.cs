@@ -42,7 +42,7 @@ namespace StandIn
             scene.Load.IsGameLoaded = true;
             scene.Load.LoadedGameFolderPath = saveFolder;
             scene.Load.GameLoadedAt = Time.time;
-            scene.Load.ActiveSaveInfo = new SaveInfo { SavePath = saveFolder, OrganisationName = organisation, DateCreated = new Il2CppSystem.DateTime(created) };
+            scene.Load.ActiveSaveInfo = new SaveInfo { OrganisationName = organisation, DateCreated = new Il2CppSystem.DateTime(created) };
             scene.Save = scene.Root("SaveManager").AddComponent<SaveManager>();
             scene.Deliveries = scene.Root("DeliveryManager").AddComponent<DeliveryManager>();
             scene.Money = scene.Root("MoneyManager").AddComponent<MoneyManager>();

@@ -58,11 +58,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             if (original is GameObject go) return (T)(Object)CloneTree(go, go.transform.parent);
-            if (original is Component c)
-            {
-                var root = CloneTree(c.gameObject, c.transform.parent);
-                return (T)(Object)root.components[c.gameObject.components.IndexOf(c)];
-            }
             return (T)original.Copy();
         }
 
@@ -194,7 +189,7 @@ namespace UnityEngine
         internal Transform parentTransform;
         internal List<Transform> children = new List<Transform>();
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
