@@ -126,8 +126,7 @@ namespace SupplyRunLogic.Tests
             var flour = Session.Entry(panel, "Flour");
             flour.SetQuantity(1, true);
             Assert.Equal("Select a destination", panel.OrderButtonNote.text);
-            panel.DestinationDropdown.onValueChanged.Invoke(1);
-            panel.LoadingDockDropdown.onValueChanged.Invoke(0);
+            Session.ToShed(panel);
             Assert.True(panel.OrderButton.interactable);
 
             rack.StorageEntity.IsOpened = true;

@@ -53,8 +53,7 @@ namespace SupplyRunLogic.Tests
             using var g = Session.Bought();
             var rack = g.AddBarn();
             var panel = g.Open("barn");
-            panel.DestinationDropdown.onValueChanged.Invoke(1);
-            panel.LoadingDockDropdown.onValueChanged.Invoke(0);
+            Session.ToShed(panel);
             var flour = Session.Entry(panel, "Flour");
             flour.SetQuantity(6, true);
             rack.StorageEntity.ItemSlots[0].ChangeQuantity(-5, false);

@@ -29,10 +29,10 @@ namespace SupplyRunLogic.Tests
         internal readonly MelonMod Mod;
         internal StandInScene Scene;
 
-        internal Session(string folder = null)
+        internal Session()
         {
             Console.SetOut(log);
-            Folder = folder ?? Path.Combine(Directory.GetCurrentDirectory(), "Saves", Guid.NewGuid().ToString("N"), "SaveGame_1");
+            Folder = Path.Combine(Directory.GetCurrentDirectory(), "Saves", Guid.NewGuid().ToString("N"), "SaveGame_1");
             Directory.CreateDirectory(Folder);
             Scene = StandInScene.Open(Folder, "Org", Created);
             var info = Assembly.Load("SupplyRun").GetCustomAttribute<MelonInfoAttribute>();
@@ -101,12 +101,18 @@ namespace SupplyRunLogic.Tests
 
         internal static ListingEntry Entry(DeliveryShop panel, string item) => panel.listingEntries.Find(e => e.ItemNameLabel.text == item);
 
-        // Ships quantity of item from Barn to Shed's first loading dock.
+        // Picks Shed's first loading dock as the destination.
+        internal static void ToShed(DeliveryShop panel)
+        {
+            panel.DestinationDropdown.onValueChanged.Invoke(1);
+            panel.LoadingDockDropdown.onValueChanged.Invoke(0);
+        }
+
+        // Ships quantity of item from Barn to Shed.
         internal void Order(string item, int quantity)
         {
             var panel = Open("barn");
-            panel.DestinationDropdown.onValueChanged.Invoke(1);
-            panel.LoadingDockDropdown.onValueChanged.Invoke(0);
+            ToShed(panel);
             Entry(panel, item).SetQuantity(quantity, true);
             panel.OrderButton.onClick.Invoke();
         }
