@@ -698,13 +698,21 @@ namespace SupplyRunLogic
             if (s.PanelDescription != null && s.PanelDescription.text != where) s.PanelDescription.text = where;
         }
 
+        // Counts what the catalog lists: shippable stacks with a storable definition, so cash
+        // stays out of the count.
         private static int CountItems(System.Collections.Generic.List<StorageEntity> storages)
         {
             int total = 0;
             foreach (var st in storages)
             {
-                // A rack whose count cannot be read adds nothing.
-                try { total += st.ItemCount; }
+                // A rack whose slots cannot be read adds nothing.
+                try
+                {
+                    var slots = st.ItemSlots;
+                    for (int i = 0; slots != null && i < slots.Count; i++)
+                        if (Shippable(slots[i], out var inst, out var qty) && inst.Definition != null
+                            && inst.Definition.TryCast<StorableItemDefinition>() != null) total += qty;
+                }
                 catch { }
             }
             return total;
