@@ -119,7 +119,7 @@ namespace SupplyRunLogic
             if (panel == null || byPanel.Count == 0) return null;
             // Looked up by native pointer for the same reason: the wrapper passed in need not be
             // the one stored at creation.
-            byPanel.TryGetValue(((Il2CppObjectBase)panel).Pointer, out var shop);
+            byPanel.TryGetValue(panel.Pointer, out var shop);
             return shop;
         }
 
@@ -165,7 +165,7 @@ namespace SupplyRunLogic
             {
                 // The management name comes first. Any failure falls back to Name, and then to an
                 // empty string.
-                var n = ((BuildableItem)rack).GetManagementName();
+                var n = rack.GetManagementName();
                 if (!string.IsNullOrEmpty(n)) return n;
             }
             catch { }
@@ -193,7 +193,7 @@ namespace SupplyRunLogic
             {
                 var item = items[i];
                 if (item == null) continue;
-                var rack = ((Il2CppObjectBase)item).TryCast<PlaceableStorageEntity>();
+                var rack = item.TryCast<PlaceableStorageEntity>();
                 if (rack == null || !IsCourierRack(rack)) continue;
                 var entity = rack.StorageEntity;
                 if (entity != null) list.Add(entity);
@@ -220,7 +220,7 @@ namespace SupplyRunLogic
         // ---- Inventory ----
 
         private static string KeyOf(ItemInstance inst)
-            => ((Il2CppScheduleOne.Persistence.Datas.SaveData)inst.GetCopy(1).GetItemData()).GetJson(false);
+            => inst.GetCopy(1).GetItemData().GetJson(false);
 
         // Only non-empty slots holding anything but cash. Cash stays home.
         private static bool Shippable(ItemSlot slot, out ItemInstance inst, out int quantity)
@@ -232,20 +232,20 @@ namespace SupplyRunLogic
             if (inst == null) return false;
             quantity = slot.Quantity;
             if (quantity <= 0) return false;
-            if (((Il2CppObjectBase)inst).TryCast<CashInstance>() != null) return false;
+            if (inst.TryCast<CashInstance>() != null) return false;
             return true;
         }
 
         private static string ItemLabel(ItemInstance inst)
         {
-            try { return ((BaseItemInstance)inst).Name; }
-            catch { return ((BaseItemInstance)inst).ID; }
+            try { return inst.Name; }
+            catch { return inst.ID; }
         }
 
         // The quality is read off the instance itself.
         private static string ItemDetail(ItemInstance inst)
         {
-            var q = ((Il2CppObjectBase)inst).TryCast<QualityItemInstance>();
+            var q = inst.TryCast<QualityItemInstance>();
             // Returns an empty string when there is no quality. Name and ReadyText test its length
             // to detect that.
             return q == null ? "" : q.Quality.ToString();
@@ -288,11 +288,11 @@ namespace SupplyRunLogic
                         row = new Row
                         {
                             Key = key,
-                            ItemId = ((BaseItemInstance)inst).ID,
+                            ItemId = inst.ID,
                             Definition = def,
                             Label = ItemLabel(inst),
                             Detail = ItemDetail(inst),
-                            Icon = ((BaseItemInstance)inst).Icon
+                            Icon = inst.Icon
                         };
                         // With label X and detail Y, Name is "X [Y]". Without a detail, Name
                         // equals Label.
@@ -323,7 +323,7 @@ namespace SupplyRunLogic
                     int qty;
                     if (!Shippable(slot, out inst, out qty)) continue;
                     // The ID comparison is a cheap filter before KeyOf, which serializes the item.
-                    if (((BaseItemInstance)inst).ID != row.ItemId) continue;
+                    if (inst.ID != row.ItemId) continue;
                     if (KeyOf(inst) != row.Key) continue;
 
                     // take is capped both by what is still owed and by what this slot holds.
@@ -380,7 +380,7 @@ namespace SupplyRunLogic
                 if (ifc == null || ifc.DeliveryVehicle == null) continue;
                 if (IsBusy(ifc.ShopName)) continue;
 
-                bool available = elem.Button != null && !((Component)elem.Button).gameObject.activeSelf;
+                bool available = elem.Button != null && !elem.Button.gameObject.activeSelf;
                 if (available) return ifc;
                 if (fallback == null) fallback = ifc;
             }
@@ -486,8 +486,8 @@ namespace SupplyRunLogic
                                             string title, string description, out Text titleText,
                                             out Text descText)
         {
-            var card = UnityEngine.Object.Instantiate(((Component)tpl.Button).gameObject,
-                ((Component)tpl.Button).transform.parent);
+            var card = UnityEngine.Object.Instantiate(tpl.Button.gameObject,
+                tpl.Button.transform.parent);
             card.name = name;
             card.SetActive(true);
 
@@ -546,8 +546,8 @@ namespace SupplyRunLogic
             var s = new Shop { Code = code, Source = p, Title = ShopTitle(p) };
 
             // The clone stays inactive until it is opened.
-            var clone = UnityEngine.Object.Instantiate(((Component)tpl.Shop).gameObject,
-                ((Component)tpl.Shop).transform.parent);
+            var clone = UnityEngine.Object.Instantiate(tpl.Shop.gameObject,
+                tpl.Shop.transform.parent);
             clone.name = "SupplyRun " + code;
             clone.SetActive(false);
 
@@ -555,7 +555,7 @@ namespace SupplyRunLogic
             s.Panel = panel;
             // The pointer is kept so DestroyShop can remove the byPanel entry even when the panel
             // object is already gone.
-            s.PanelPtr = ((Il2CppObjectBase)panel).Pointer;
+            s.PanelPtr = panel.Pointer;
             panel.AvailableByDefault = false;
             panel.ShopColor = Config.Accent;
             panel.MatchingShop = tpl.Shop.MatchingShop;
@@ -631,7 +631,7 @@ namespace SupplyRunLogic
                 // An open panel resets its timer, so closing it starts a fresh 1.5 s wait.
                 if (s.Panel.IsOpen) { s.StaleSince = -1f; return false; }
                 // An inactive panel is not on screen, so it can go at once.
-                if (!((Component)s.Panel).gameObject.activeSelf) return true;
+                if (!s.Panel.gameObject.activeSelf) return true;
                 if (s.StaleSince < 0f) s.StaleSince = Time.time;
                 // A shop must stay unwanted for more than 1.5 s before it is removed, so a single
                 // sync that misses its rack does not remove the card.
@@ -674,7 +674,7 @@ namespace SupplyRunLogic
 
             DestroyTempDefinitions(s);
             DestroyCard(s.Card);
-            if (s.Panel != null) UnityEngine.Object.Destroy(((Component)s.Panel).gameObject);
+            if (s.Panel != null) UnityEngine.Object.Destroy(s.Panel.gameObject);
         }
 
         // Subtitle shown on the card and in the panel header.
@@ -782,17 +782,17 @@ namespace SupplyRunLogic
                 for (int i = list.childCount - 1; i >= 0; i--)
                 {
                     var child = list.GetChild(i);
-                    if (((Component)child).GetComponent<ListingEntry>() == null) continue;
+                    if (child.GetComponent<ListingEntry>() == null) continue;
                     // Remove each one from the navigation properly or the panel is
                     // left with dead selectables.
                     try
                     {
-                        var sel = ((Component)child).GetComponent<UISelectable>();
+                        var sel = child.GetComponent<UISelectable>();
                         if (sel != null && panel._entriesPanel != null) panel._entriesPanel.RemoveSelectable(sel, false);
                     }
                     catch { }
-                    ((Component)child).gameObject.SetActive(false);
-                    UnityEngine.Object.Destroy(((Component)child).gameObject);
+                    child.gameObject.SetActive(false);
+                    UnityEngine.Object.Destroy(child.gameObject);
                 }
             // listingEntries is cleared too, or the panel would keep entries that are being
             // destroyed.
@@ -850,7 +850,7 @@ namespace SupplyRunLogic
 
                 // The price is overridden to zero; the price label shows how many
                 // are ready instead.
-                var go = UnityEngine.Object.Instantiate(((Component)panel.ListingEntryPrefab).gameObject, (Transform)panel.ListingContainer);
+                var go = UnityEngine.Object.Instantiate(panel.ListingEntryPrefab.gameObject, panel.ListingContainer);
                 go.SetActive(true);
                 var entry = go.GetComponent<ListingEntry>();
                 entry.Initialize(listing);
@@ -1167,7 +1167,7 @@ namespace SupplyRunLogic
 
                     if (!isEmpty)
                     {
-                        if (((BaseItemInstance)existing).ID != ((BaseItemInstance)item).ID) continue;
+                        if (existing.ID != item.ID) continue;
                         // The key is serialized at most once per call, and only once an occupied
                         // slot has the same item ID.
                         if (wantedKey == null) wantedKey = KeyOf(item);
@@ -1255,7 +1255,7 @@ namespace SupplyRunLogic
                 }
             }
             if (quantity > 0)
-                Core.Log.Error("Courier: " + quantity + "x " + ((BaseItemInstance)item).ID + " could not be returned to the rack (no room).");
+                Core.Log.Error("Courier: " + quantity + "x " + item.ID + " could not be returned to the rack (no room).");
         }
 
         // ---- Status board and cards ----
@@ -1268,14 +1268,14 @@ namespace SupplyRunLogic
             if (display.ShopLabel != null)
             {
                 display.ShopLabel.text = label;
-                ((Graphic)display.ShopLabel).color = Color.Lerp(Config.Accent, Color.white, 0.35f);
+                display.ShopLabel.color = Color.Lerp(Config.Accent, Color.white, 0.35f);
             }
             if (display._shopDescriptionLabel != null)
                 display._shopDescriptionLabel.text = "Your own stock, moved between properties";
 
             // With items false, only the labels are changed.
             if (!items || display.ItemEntryContainer == null) return;
-            var entries = ((Component)display.ItemEntryContainer).GetComponentsInChildren<Il2CppScheduleOne.UI.Items.ItemEntryUI>(true);
+            var entries = display.ItemEntryContainer.GetComponentsInChildren<Il2CppScheduleOne.UI.Items.ItemEntryUI>(true);
             var manifest = display.DeliveryInstance != null ? display.DeliveryInstance.Items : null;
             // Without a delivery instance, the run's own line count is used.
             int total = manifest != null ? manifest.Length : run.Lines.Count;
@@ -1300,7 +1300,7 @@ namespace SupplyRunLogic
             {
                 var line = run.Lines[i];
                 Sprite icon = null;
-                try { var item = ItemDeserializer.LoadItem(line.ItemJson); if (item != null) icon = ((BaseItemInstance)item).Icon; }
+                try { var item = ItemDeserializer.LoadItem(line.ItemJson); if (item != null) icon = item.Icon; }
                 catch { }
                 // An entry whose icon cannot be rebuilt keeps what the game put there.
                 if (icon != null) entries[offset + i].Set(line.Name, line.Quantity, icon);
@@ -1358,7 +1358,7 @@ namespace SupplyRunLogic
             try
             {
                 var current = Game.App;
-                if (!ReferenceEquals(app, null) && (current == null || ((Il2CppObjectBase)app).Pointer != ((Il2CppObjectBase)current).Pointer)) Forget();
+                if (!ReferenceEquals(app, null) && (current == null || app.Pointer != current.Pointer)) Forget();
                 app = current;
                 if (app == null) return;
 
