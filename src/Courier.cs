@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
-using LoadManager = Il2CppScheduleOne.Persistence.LoadManager;
 using DeliveryApp = Il2CppScheduleOne.UI.Phone.Delivery.DeliveryApp;
 using DeliveryShop = Il2CppScheduleOne.UI.Phone.Delivery.DeliveryShop;
 using DeliveryStatusDisplay = Il2CppScheduleOne.UI.Phone.Delivery.DeliveryStatusDisplay;
@@ -10,8 +7,6 @@ using ListingEntry = Il2CppScheduleOne.UI.Phone.Delivery.ListingEntry;
 using ShopInterface = Il2CppScheduleOne.UI.Shop.ShopInterface;
 using UISelectable = Il2CppScheduleOne.UISelectable;
 using Property = Il2CppScheduleOne.Property.Property;
-using PropertyCode = Il2CppScheduleOne.Property.EPropertyCode;
-using BuildableItem = Il2CppScheduleOne.EntityFramework.BuildableItem;
 using PlaceableStorageEntity = Il2CppScheduleOne.ObjectScripts.PlaceableStorageEntity;
 using StorageEntity = Il2CppScheduleOne.Storage.StorageEntity;
 using ItemInstance = Il2CppScheduleOne.ItemFramework.ItemInstance;
@@ -25,9 +20,6 @@ using ItemDeserializer = Il2CppScheduleOne.Persistence.ItemDeserializer;
 using DeliveryInstance = Il2CppScheduleOne.Delivery.DeliveryInstance;
 using DeliveryVehicle = Il2CppScheduleOne.Delivery.DeliveryVehicle;
 using MoneyManager = Il2CppScheduleOne.Money.MoneyManager;
-using SaveData = Il2CppScheduleOne.Persistence.Datas.SaveData;
-using BaseItemInstance = Il2CppScheduleOne.Core.Items.Framework.BaseItemInstance;
-using Il2CppSystem.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -6,14 +6,7 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.UI.Phone.Delivery;
-using MelonLoader;
-using MelonLoader.Utils;
 using UnityEngine;
-using UnityEngine.Events;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppItem = Il2CppScheduleOne.ItemFramework.ItemInstance;
-using Il2CppItemList = Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemInstance>;
-using Il2CppStr = Il2CppSystem.String;
 
 namespace SupplyRunLogic
 {

@@ -1,16 +1,9 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Il2CppItem = Il2CppScheduleOne.ItemFramework.ItemInstance;
-using Il2CppItemList = Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemInstance>;
-using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Persistence;
-using UnityEngine;
-using UnityEngine.Events;
 namespace SupplyRunLogic
 {
     internal class ManifestLine

@@ -40,10 +40,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
 namespace Il2CppSystem
 {
-    public sealed class String
-    {
-    }
-
     public readonly struct DateTime
     {
         private readonly System.DateTime value;
