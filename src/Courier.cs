@@ -36,13 +36,13 @@ namespace SupplyRunLogic
         /// <summary>
         /// Keyed by lower-cased property code.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, Shop> shops =
-            new System.Collections.Generic.Dictionary<string, Shop>();
+        private static readonly Dictionary<string, Shop> shops =
+            new Dictionary<string, Shop>();
         /// <summary>
         /// Keyed by each clone's native panel pointer.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<nint, Shop> byPanel =
-            new System.Collections.Generic.Dictionary<nint, Shop>();
+        private static readonly Dictionary<nint, Shop> byPanel =
+            new Dictionary<nint, Shop>();
         private static DeliveryApp app;
         private static GameObject hintCard;
         internal static Shop Submitting; // set while our synthetic SubmitOrder runs
@@ -72,10 +72,10 @@ namespace SupplyRunLogic
             public Text PanelDescription;
             public string CardDescriptionText;
             public float NextVanCheck;
-            public System.Collections.Generic.List<Row> Rows = new System.Collections.Generic.List<Row>();
-            public System.Collections.Generic.List<StorageEntity> Storages = new System.Collections.Generic.List<StorageEntity>();
-            public System.Collections.Generic.List<StorableItemDefinition> TempDefinitions =
-                new System.Collections.Generic.List<StorableItemDefinition>();
+            public List<Row> Rows = new List<Row>();
+            public List<StorageEntity> Storages = new List<StorageEntity>();
+            public List<StorableItemDefinition> TempDefinitions =
+                new List<StorableItemDefinition>();
             /// <summary>
             /// Negative means not stale. Otherwise it holds the Time.time at which the shop was
             /// first found unwanted with its panel active.
@@ -103,7 +103,7 @@ namespace SupplyRunLogic
         /// </summary>
         internal static bool Usable => Game.IsHost && State.Unlocked && Patches.Healthy;
 
-        internal static System.Collections.Generic.IEnumerable<Shop> Shops => shops.Values;
+        internal static IEnumerable<Shop> Shops => shops.Values;
 
         internal static Shop ByPanel(DeliveryShop panel)
         {
@@ -175,9 +175,9 @@ namespace SupplyRunLogic
 
         // Every courier rack belonging to one property. The property itself holds
         // BuildableItems, one per placed furniture piece.
-        internal static System.Collections.Generic.List<StorageEntity> SourceStorages(Property p)
+        internal static List<StorageEntity> SourceStorages(Property p)
         {
-            var list = new System.Collections.Generic.List<StorageEntity>();
+            var list = new List<StorageEntity>();
             if (p == null) return list;
             var items = p.BuildableItems;
             if (items == null) return list;
@@ -193,7 +193,7 @@ namespace SupplyRunLogic
             return list;
         }
 
-        private static bool AnyInUse(System.Collections.Generic.List<StorageEntity> storages)
+        private static bool AnyInUse(List<StorageEntity> storages)
         {
             for (int s = 0; s < storages.Count; s++)
             {
@@ -252,10 +252,10 @@ namespace SupplyRunLogic
 
         // Everything shippable on the given racks, grouped so each distinct item
         // (and quality) appears once.
-        internal static System.Collections.Generic.List<Row> ScanRows(System.Collections.Generic.List<StorageEntity> storages)
+        internal static List<Row> ScanRows(List<StorageEntity> storages)
         {
-            var rows = new System.Collections.Generic.List<Row>();
-            var byKey = new System.Collections.Generic.Dictionary<string, Row>();
+            var rows = new List<Row>();
+            var byKey = new Dictionary<string, Row>();
 
             foreach (var storage in storages)
             {
@@ -299,7 +299,7 @@ namespace SupplyRunLogic
             return rows;
         }
 
-        private static int RemoveFromSource(System.Collections.Generic.List<StorageEntity> storages,
+        private static int RemoveFromSource(List<StorageEntity> storages,
                                             Row row, int quantity)
         {
             int left = quantity;
@@ -692,7 +692,7 @@ namespace SupplyRunLogic
 
         // Counts what the catalog lists: shippable stacks with a storable definition, so cash
         // stays out of the count.
-        private static int CountItems(System.Collections.Generic.List<StorageEntity> storages)
+        private static int CountItems(List<StorageEntity> storages)
         {
             int total = 0;
             foreach (var st in storages)
@@ -717,7 +717,7 @@ namespace SupplyRunLogic
             if (app == null) return;
 
             // Maps the lower-cased property code to the property and its item count.
-            var want = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.KeyValuePair<Property, int>>();
+            var want = new Dictionary<string, KeyValuePair<Property, int>>();
             if (Usable)
             {
                 var owned = Property.OwnedProperties;
@@ -728,11 +728,11 @@ namespace SupplyRunLogic
                         if (p == null || string.IsNullOrEmpty(p.PropertyCode)) continue;
                         var storages = SourceStorages(p);
                         if (storages.Count == 0) continue;
-                        want[p.PropertyCode.ToLowerInvariant()] = new System.Collections.Generic.KeyValuePair<Property, int>(p, CountItems(storages));
+                        want[p.PropertyCode.ToLowerInvariant()] = new KeyValuePair<Property, int>(p, CountItems(storages));
                     }
             }
 
-            var obsolete = new System.Collections.Generic.List<Shop>();
+            var obsolete = new List<Shop>();
             foreach (var shop in shops.Values)
             {
                 // A property that is wanted again clears its stale timer.
@@ -1008,7 +1008,7 @@ namespace SupplyRunLogic
 
                 // Build the lines from the selected entries, keeping each row so it
                 // can be taken off the rack once the order is booked.
-                var picked = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Row, ManifestLine>>();
+                var picked = new List<KeyValuePair<Row, ManifestLine>>();
                 var entries = panel.listingEntries;
                 for (int i = 0; i < entries.Count; i++)
                 {
@@ -1026,7 +1026,7 @@ namespace SupplyRunLogic
 
                     var line = new ManifestLine { ItemId = row.ItemId, ItemJson = row.Key, Name = row.Name, Quantity = quantity };
                     run.Lines.Add(line);
-                    picked.Add(new System.Collections.Generic.KeyValuePair<Row, ManifestLine>(row, line));
+                    picked.Add(new KeyValuePair<Row, ManifestLine>(row, line));
                 }
 
                 if (run.Lines.Count == 0) { panel.RefreshOrderButton(); return; }
@@ -1331,12 +1331,12 @@ namespace SupplyRunLogic
             // read right after loading cannot drop runs.
             if (load == null || dm == null || !load.IsGameLoaded || load.TimeSinceGameLoaded < 10f) return;
 
-            var alive = new System.Collections.Generic.HashSet<string>();
+            var alive = new HashSet<string>();
             var deliveries = dm.Deliveries;
             for (int i = 0; i < deliveries.Count; i++)
                 if (deliveries[i] != null) alive.Add(deliveries[i].DeliveryID);
 
-            var dead = new System.Collections.Generic.List<string>();
+            var dead = new List<string>();
             // Ids are collected first because Runs must not change while it is being enumerated.
             foreach (var id in State.Data.Runs.Keys)
                 if (!alive.Contains(id)) dead.Add(id);
@@ -1379,7 +1379,7 @@ namespace SupplyRunLogic
         internal static void Teardown()
         {
             // This iterates over a copy because DestroyShop removes entries from shops.
-            foreach (var shop in new System.Collections.Generic.List<Shop>(shops.Values)) DestroyShop(shop);
+            foreach (var shop in new List<Shop>(shops.Values)) DestroyShop(shop);
             if (hintCard != null) { DestroyCard(hintCard); hintCard = null; }
             Forget();
         }
