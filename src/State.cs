@@ -103,11 +103,11 @@ namespace SupplyRunLogic
 
         internal static void Sync()
         {
-            LoadManager Load = Game.Load;
-            if (Load == null) return;
+            LoadManager load = Game.Load;
+            if (load == null) return;
 
             string path;
-            try { path = Load.LoadedGameFolderPath; }
+            try { path = load.LoadedGameFolderPath; }
             catch { return; }
             if (string.IsNullOrEmpty(path)) return;
 
