@@ -360,13 +360,13 @@ namespace SupplyRunLogic
             if (app == null) return null; // the app UI may be torn down; never touch it
 
             ShopInterface fallback = null;
-            var shops = app._shopElements;
-            if (shops == null) return null;
+            var elems = app._shopElements;
+            if (elems == null) return null;
 
             // Because the scan runs from the end, the fallback is the last free van in the list.
-            for (int i = shops.Count - 1; i >= 0; i--)
+            for (int i = elems.Count - 1; i >= 0; i--)
             {
-                var elem = shops[i];
+                var elem = elems[i];
                 if (elem == null || elem.Shop == null) continue;
                 var ifc = elem.Shop.MatchingShop;
                 if (ifc == null || ifc.DeliveryVehicle == null) continue;
