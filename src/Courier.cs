@@ -759,7 +759,7 @@ namespace SupplyRunLogic
             {
                 var tpl = TemplateElement();
                 if (tpl != null) { hintCard = CloneCard(tpl, "SupplyRun Hint Button", Config.ServiceName,
-                    "Name a storage rack \"" + Config.RackName + "\" to ship from it", out var t, out var d); }
+                    "Name a storage rack \"" + Config.RackName + "\" to ship from it", out _, out _); }
             }
             else if (!wantHint && hintCard != null) { DestroyCard(hintCard); hintCard = null; }
         }
@@ -851,8 +851,7 @@ namespace SupplyRunLogic
                 if (entry.Icon != null && row.Icon != null) entry.Icon.sprite = row.Icon;
                 row.Entry = entry;
 
-                var captured = row;
-                entry.onQuantityChanged.AddListener((UnityEngine.Events.UnityAction)new System.Action(() => OnQuantityChanged(s, captured)));
+                entry.onQuantityChanged.AddListener((UnityEngine.Events.UnityAction)new System.Action(() => OnQuantityChanged(s, row)));
 
                 // Row clones are not navigable controls of their own; without this
                 // they would be skipped by the joystick and the Quantity stepper
