@@ -223,11 +223,6 @@ namespace Il2CppScheduleOne.Storage
         public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
         public UnityEngine.Object CurrentPlayerAccessor;
         public bool IsOpened;
-
-        public int ItemCount
-        {
-            get { int count = 0; foreach (var slot in ItemSlots) count += slot.Quantity; return count; }
-        }
     }
 }
 
@@ -253,10 +248,6 @@ namespace Il2CppScheduleOne.ObjectScripts
 
 namespace Il2CppScheduleOne.Property
 {
-    public enum EPropertyCode
-    {
-    }
-
     public class Property : MonoBehaviour
     {
         public static Il2CppSystem.Collections.Generic.List<Property> OwnedProperties = new Il2CppSystem.Collections.Generic.List<Property>();

@@ -181,7 +181,7 @@ namespace SupplyRunLogic.Tests
             delivery.AddItemsToDeliveryVehicle();
             Assert.Equal(4, van.ItemSlots[0].Quantity);
             Assert.Equal(EQuality.Premium, ((QualityItemInstance)van.ItemSlots[0].ItemInstance).Quality);
-            Assert.Equal(2, rack.StorageEntity.ItemCount - 7);
+            Assert.Equal(new[] { 7, 2 }, new[] { rack.StorageEntity.ItemSlots[0].Quantity, rack.StorageEntity.ItemSlots[1].Quantity });
             Assert.Contains("1x Tea [Premium] did not fit in the van", g.Log);
         }
 
